@@ -209,10 +209,7 @@ namespace ShieldMod.Tests
         [Fact]
         public void J6_OwnersShieldFollowsItsWeapon_DeadOwnerIsLetGo()
         {
-            Ped player = Load();
-            Ped cop = CopAt(10f, 0f);
-            Game.Player.WantedLevel = 3;
-            Run(5000);
+            Ped cop = DispatchedCop(), player = Scene.Player;
             Prop shield = ShieldOf(cop);
             AssertAttached(shield, cop, Bone.IK_L_Hand, new Vector3(-0.135f, 0.11f, -0.135f));
             cop.Weapons.Give(WeaponHash.Nightstick, 1, true, true);
@@ -289,10 +286,7 @@ namespace ShieldMod.Tests
         [Fact]
         public void J9_DebugOverlayShowsOwnersAndShields()
         {
-            Load("[GAMEPLAY]\nCanGiveShieldToAnyone=true\n[DEBUG]\nEnable=true");
-            ScriptDomain.KeyDown(Keys.O);
-            Ped owner = PedAt(1.5f, 0f);
-            GiveShieldTo(owner);
+            Ped owner = GivenShieldOwner("[DEBUG]\nEnable=true");
             Prop shield = ShieldOf(owner);
             Run(100);
             Assert.Equal(new[] {
@@ -303,10 +297,7 @@ namespace ShieldMod.Tests
         [Fact]
         public void J9_HealthColourBandsAndInjured_DebugOffDrawsNothing()
         {
-            Load("[GAMEPLAY]\nCanGiveShieldToAnyone=true\n[DEBUG]\nEnable=true");
-            ScriptDomain.KeyDown(Keys.O);
-            Ped owner = PedAt(1.5f, 0f);
-            GiveShieldTo(owner);
+            Ped owner = GivenShieldOwner("[DEBUG]\nEnable=true");
             foreach (var band in new[] { Tuple.Create(29, "~r~29~w~"), Tuple.Create(30, "~o~30~w~"), Tuple.Create(50, "~g~50~w~") })
             {
                 owner.Health = band.Item1;
@@ -317,9 +308,7 @@ namespace ShieldMod.Tests
             Run(100);
             Assert.StartsWith("[PED]~n~Health : ~g~50~w~ (INJURED)~n~", DrawnTexts()[0]);
 
-            Load("[GAMEPLAY]\nCanGiveShieldToAnyone=true");
-            ScriptDomain.KeyDown(Keys.O);
-            GiveShieldTo(PedAt(1.5f, 0f));
+            GivenShieldOwner("");
             Run(100);
             Assert.Empty(DrawnTexts());
         }
@@ -327,10 +316,7 @@ namespace ShieldMod.Tests
         [Fact]
         public void J10_UnloadReleasesShieldsAndDeletesOwners()
         {
-            Ped player = Load();
-            Ped cop = CopAt(10f, 0f);
-            Game.Player.WantedLevel = 3;
-            Run(5000);
+            Ped cop = DispatchedCop(), player = Scene.Player;
             ScriptDomain.KeyDown(Keys.O);
             Prop playerShield = ShieldOf(player), copShield = ShieldOf(cop);
 

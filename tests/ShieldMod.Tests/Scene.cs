@@ -57,6 +57,26 @@ namespace ShieldMod.Tests
             return cop;
         }
 
+        // A SWAT cop out of sight that the mod gave a shield to when the player was wanted.
+        public static Ped DispatchedCop()
+        {
+            Load();
+            Ped cop = CopAt(10f, 0f);
+            Game.Player.WantedLevel = 3;
+            Run(5000);
+            return cop;
+        }
+
+        // A ped that the player gave his shield to.
+        public static Ped GivenShieldOwner(string ini)
+        {
+            Load("[GAMEPLAY]\nCanGiveShieldToAnyone=true\n" + ini);
+            ScriptDomain.KeyDown(Keys.O);
+            Ped owner = PedAt(1.5f, 0f);
+            GiveShieldTo(owner);
+            return owner;
+        }
+
         // The prop attached to the ped, if any.
         public static Prop ShieldOf(Ped ped)
         {
