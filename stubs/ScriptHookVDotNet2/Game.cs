@@ -7,7 +7,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using GTA.Math;
-using GTA.Native;
 
 namespace GTA
 {
