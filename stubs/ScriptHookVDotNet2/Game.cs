@@ -206,6 +206,7 @@ namespace GTA
         public Ped Character
         {
             get { return character ?? (character = World.CreatePed(new Model("player_zero"), new Vector3(100f, 100f, 30f))); }
+            set { character = value; } // the game's own switch of the player's ped, for a scene
         }
     }
 

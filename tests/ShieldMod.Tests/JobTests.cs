@@ -69,6 +69,10 @@ namespace ShieldMod.Tests
             ScriptDomain.KeyDown(Keys.O);
             Assert.Null(shield.AttachedTo);
             Assert.False(shield.IsPersistent);
+
+            Game.Player.Character = PedAt(3f, 0f); // a character switch after the mod loaded
+            ScriptDomain.KeyDown(Keys.O);
+            Assert.NotNull(ShieldOf(Game.Player.Character));
         }
 
         [Fact]
@@ -292,6 +296,10 @@ namespace ShieldMod.Tests
             Assert.Equal(new[] {
                 "[PED]~n~Health : ~g~100~w~~n~Armor : ~c~200~w~~n~ID : ~b~" + owner.Handle,
                 "[SHIELD]~n~Health : ~c~100~n~~w~ID : ~b~" + shield.Handle }, DrawnTexts());
+
+            Game.Player.Character = PedAt(1.5f, 0f); // a character switch: text is sized from the new ped
+            Run(100);
+            Assert.True(Called((Hash)0x07C837F9A01C34C9, 0.25f, 0.25f));
         }
 
         [Fact]

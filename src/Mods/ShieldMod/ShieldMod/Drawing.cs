@@ -8,7 +8,7 @@ namespace FightTest
 {
     public class Drawing : Script
     {
-        public Ped player = Game.Player.Character;
+        public Ped player { get { return Game.Player.Character; } }
         System.Random rnd = new System.Random();
 
         public Drawing()

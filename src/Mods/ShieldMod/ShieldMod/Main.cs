@@ -13,7 +13,7 @@ namespace FightTest
     {
         Shield PlayerShield;
         System.Random rnd = new System.Random();
-        Ped player = Game.Player.Character;
+        Ped player { get { return Game.Player.Character; } }
 
         const int CountrySide = 207209373;
         const int City = -289320599;
