@@ -28,7 +28,7 @@ namespace FightTest
         int state = 0;
         bool canCreateCops = true;
 
-        protected override void Dispose(bool A_0)
+        protected override void Dispose(bool disposing)
         {
             if (HasShieldSpawned)
             {
@@ -49,7 +49,7 @@ namespace FightTest
             {
                 ped.Delete();
             }
-            base.Dispose(A_0);
+            base.Dispose(disposing);
         }
 
         public Main()
