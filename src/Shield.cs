@@ -188,7 +188,7 @@ namespace FightTest
 		{
 			if (ShieldExists)
 			{
-				Function.Call(unchecked((Hash)(-3677438968903013191L)), tempShield);
+				Function.Call((Hash)0xCCF71CBDDF5B6CB9, tempShield);
 			}
 		}
 
@@ -243,7 +243,7 @@ namespace FightTest
 
 				else if (state == State.Armed)
 				{
-					Function.Call((Hash)8309579803502395691L, ped, 1);
+					Function.Call((Hash)0x73518ECE2485412B, ped, 1);
 					Function.Call(Hash.SET_WEAPON_ANIMATION_OVERRIDE, ped, Function.Call<int>(Hash.GET_HASH_KEY, "Gang1H"));
 					if (!Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, ped, animation[1], animation[0], 3))
 					{
