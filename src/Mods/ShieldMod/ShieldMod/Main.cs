@@ -95,14 +95,13 @@ namespace FightTest
             }
         }
 
-        public void Algorithm1()
+        public void SpawnShieldedCops()
         {
             Ped[] cops = new Ped[CustomSettings.MaxShields];
 
             for (int i = 0; i < cops.Length; i++)
             {
-                PedHash more = CopModel();
-                cops[i] = World.CreatePed(more, player.Position.Around(5f));
+                cops[i] = World.CreatePed(CopModel(), player.Position.Around(5f));
                 FixPropsAndComp(cops[i]);
                 cops[i].IsPersistent = false;
                 DispatchedCops.Add(cops[i]);
@@ -112,7 +111,7 @@ namespace FightTest
             }
         }
 
-        public void Algorithm2()
+        public void GiveShieldsToNearbyCops()
         {
             Ped[] nearbyPeds = World.GetNearbyPeds(player.Position, 45);
 
@@ -152,7 +151,7 @@ namespace FightTest
             {
                 if (HasReachedWantedLevel() && IsPlayerValid() && canCreateCops && CustomSettings.EnableCopShield)
                 {
-                    Algorithm2();
+                    GiveShieldsToNearbyCops();
                 }
 
                 timer = Game.GameTime + rnd.Next(2000, CustomSettings.Delay);
@@ -456,17 +455,17 @@ namespace FightTest
         {
             int zone = Function.Call<int>((Hash)0x7EE64D51E8498728, player.Position.X, player.Position.Y, player.Position.Z);
 
-            PedHash[] CS = { PedHash.Ranger01SMY, PedHash.Sheriff01SMY, PedHash.Swat01SMY };
-            PedHash[] C = { PedHash.Cop01SMY, (PedHash)1558115333, PedHash.Swat01SMY };
+            PedHash[] countrySideModels = { PedHash.Ranger01SMY, PedHash.Sheriff01SMY, PedHash.Swat01SMY };
+            PedHash[] cityModels = { PedHash.Cop01SMY, (PedHash)1558115333, PedHash.Swat01SMY };
 
             if (CustomSettings.SWATOnly) return PedHash.Swat01SMY;
             else if (!CustomSettings.SWATOnly && zone == CountrySide)
             {
-                return CS[rnd.Next(0, CS.Length)];
+                return countrySideModels[rnd.Next(0, countrySideModels.Length)];
             }
             else if (!CustomSettings.SWATOnly && zone == City)
             {
-                return C[rnd.Next(0, C.Length)];
+                return cityModels[rnd.Next(0, cityModels.Length)];
             }
             else return PedHash.Swat01SMY;
         }
