@@ -53,13 +53,13 @@ namespace FightTest
 
                         "~n~~w~ID : ~b~" + prop.Handle;
 
-            float[] r = DistanceObjectRender(player, prop);
+            float[] scale = DistanceObjectRender(player, prop);
 
 
             bool useLongString = false;
 
             Function.Call((Hash)0x66E0276CC5F6B9DA, 0);
-            Function.Call((Hash)0x07C837F9A01C34C9, r[0], r[1]);
+            Function.Call((Hash)0x07C837F9A01C34C9, scale[0], scale[1]);
             Function.Call((Hash)0xBE6B23FFA53FB442, 255, 255, 255, 255);
             Function.Call((Hash)0x63145D9C883A1A70, 0f, 1f);
             Function.Call((Hash)0xC02F4DBFB51D988B, 0);
@@ -94,13 +94,13 @@ namespace FightTest
 
                         "~w~~n~ID : ~b~" + ped.Handle;
 
-            float[] r = DistanceRender(player, ped);
+            float[] scale = DistanceRender(player, ped);
 
 
             bool useLongString = false;
 
             Function.Call((Hash)0x66E0276CC5F6B9DA, 0);
-            Function.Call((Hash)0x07C837F9A01C34C9, r[0], r[1]);
+            Function.Call((Hash)0x07C837F9A01C34C9, scale[0], scale[1]);
             Function.Call((Hash)0xBE6B23FFA53FB442, 255, 255, 255, 255);
             Function.Call((Hash)0x63145D9C883A1A70, 0f, 1f);
             Function.Call((Hash)0xC02F4DBFB51D988B, 0);
@@ -126,30 +126,30 @@ namespace FightTest
 
         public float[] DistanceRender(Ped player, Ped target)
         {
-            float[] coords = new float[2];
+            float[] scale = new float[2];
 
             Vector3 p = player.Position;
             Vector3 t = target.Position;
             float d = p.DistanceTo(t);
 
-            coords[0] = 0.25f - ((d / 100) * 0.25f);
-            coords[1] = 0.25f - ((d / 100) * 0.25f);
+            scale[0] = 0.25f - ((d / 100) * 0.25f);
+            scale[1] = 0.25f - ((d / 100) * 0.25f);
 
-            return coords;
+            return scale;
         }
 
         public float[] DistanceObjectRender(Ped player, Prop target)
         {
-            float[] coords = new float[2];
+            float[] scale = new float[2];
 
             Vector3 p = player.Position;
             Vector3 t = target.Position;
             float d = p.DistanceTo(t);
 
-            coords[0] = 0.2f - ((d / 100) * 0.2f);
-            coords[1] = 0.2f - ((d / 100) * 0.2f);
+            scale[0] = 0.2f - ((d / 100) * 0.2f);
+            scale[1] = 0.2f - ((d / 100) * 0.2f);
 
-            return coords;
+            return scale;
         }
 
         public string GetHealth(int health, Ped ped)
