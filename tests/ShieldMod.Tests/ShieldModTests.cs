@@ -11,7 +11,7 @@ using static ShieldMod.Tests.Scene;
 
 namespace ShieldMod.Tests
 {
-    public class JobTests
+    public class ShieldModTests
     {
         const string Anim = "combat@aim_variations@1h@gang/aim_variation_b";
         static readonly Hash DrawText = (Hash)0x6C188BE134E074AA;
@@ -25,7 +25,7 @@ namespace ShieldMod.Tests
         }
 
         [Fact]
-        public void J1_SettingsAreReadFromTheIni()
+        public void SettingsAreReadFromTheIni()
         {
             Load("[KEYS]\nToggle=P\n[COPS]\nEnable=false\nSWATOnly=false\nMinWantedLevel=1\nMaxShields=4\nDelay=12000\n" +
                 "[MODEL]\nShieldModel=2\n[GAMEPLAY]\nCanGiveShieldToAnyone=true\n[DEBUG]\nEnable=true");
@@ -35,7 +35,7 @@ namespace ShieldMod.Tests
         }
 
         [Fact]
-        public void J1_NoIniGivesNoticeAndDefaults_DelayOutOfRangeReadsAs8000()
+        public void NoIniGivesNoticeAndDefaults_DelayOutOfRangeReadsAs8000()
         {
             var console = new StringWriter();
             TextWriter stdout = Console.Out;
@@ -57,7 +57,7 @@ namespace ShieldMod.Tests
         }
 
         [Fact]
-        public void J2_ToggleKeyPutsTheShieldOnTheBackThenReleasesIt()
+        public void ToggleKeyPutsTheShieldOnTheBackThenReleasesIt()
         {
             Ped player = Load();
             ScriptDomain.KeyDown(Keys.O);
@@ -76,7 +76,7 @@ namespace ShieldMod.Tests
         }
 
         [Fact]
-        public void J2_ShieldModelChoosesTheProp()
+        public void ShieldModelChoosesTheProp()
         {
             string[] props = { "prop_ballistic_shield", "prop_ballistic_shield_lod1", "prop_riot_shield", "prop_ballistic_shield" };
             for (int model = 0; model < props.Length; model++)
@@ -88,7 +88,7 @@ namespace ShieldMod.Tests
         }
 
         [Fact]
-        public void J3_StanceFollowsThePlayersWeapon()
+        public void StanceFollowsThePlayersWeapon()
         {
             Ped player = Load();
             ScriptDomain.KeyDown(Keys.O);
@@ -119,7 +119,7 @@ namespace ShieldMod.Tests
         }
 
         [Fact]
-        public void J4_AimedGroupMemberGetsThePlayersShield()
+        public void AimedGroupMemberGetsThePlayersShield()
         {
             Ped player = Load();
             ScriptDomain.KeyDown(Keys.O);
@@ -139,7 +139,7 @@ namespace ShieldMod.Tests
         }
 
         [Fact]
-        public void J4_OnlyGroupMembersOrAnyoneBySetting_NeverASecondShield()
+        public void OnlyGroupMembersOrAnyoneBySetting_NeverASecondShield()
         {
             Ped player = Load();
             ScriptDomain.KeyDown(Keys.O);
@@ -161,7 +161,7 @@ namespace ShieldMod.Tests
         }
 
         [Fact]
-        public void J5_HiddenSwatCopsGetShieldsWhenWanted()
+        public void HiddenSwatCopsGetShieldsWhenWanted()
         {
             Load();
             Ped hidden = CopAt(10f, 0f);
@@ -187,7 +187,7 @@ namespace ShieldMod.Tests
         }
 
         [Fact]
-        public void J5_WhenCopsGetNoShield_OtherCopsBySetting_AtMostMaxShields()
+        public void WhenCopsGetNoShield_OtherCopsBySetting_AtMostMaxShields()
         {
             Assert.Equal(0, CopsWithShields("", 2, 5000, () => CopAt(10f, 0f)));
             Assert.Equal(0, CopsWithShields("[COPS]\nEnable=false", 3, 5000, () => CopAt(10f, 0f)));
@@ -211,7 +211,7 @@ namespace ShieldMod.Tests
         }
 
         [Fact]
-        public void J6_OwnersShieldFollowsItsWeapon_DeadOwnerIsLetGo()
+        public void OwnersShieldFollowsItsWeapon_DeadOwnerIsLetGo()
         {
             Ped cop = DispatchedCop(), player = Scene.Player;
             Prop shield = ShieldOf(cop);
@@ -240,7 +240,7 @@ namespace ShieldMod.Tests
         }
 
         [Fact]
-        public void J7_BodyguardsHolsterWhenThePlayerIsUnarmed()
+        public void BodyguardsHolsterWhenThePlayerIsUnarmed()
         {
             Ped player = Load();
             Ped calm = PedAt(2f, 0f), fighting = PedAt(-2f, 0f);
@@ -266,7 +266,7 @@ namespace ShieldMod.Tests
         }
 
         [Fact]
-        public void J8_CharacterWheelIsDisabledWhileTheShieldIsOut()
+        public void CharacterWheelIsDisabledWhileTheShieldIsOut()
         {
             Ped player = Load();
             ScriptDomain.KeyDown(Keys.O);
@@ -288,7 +288,7 @@ namespace ShieldMod.Tests
         }
 
         [Fact]
-        public void J9_DebugOverlayShowsOwnersAndShields()
+        public void DebugOverlayShowsOwnersAndShields()
         {
             Ped owner = GivenShieldOwner("[DEBUG]\nEnable=true");
             Prop shield = ShieldOf(owner);
@@ -303,7 +303,7 @@ namespace ShieldMod.Tests
         }
 
         [Fact]
-        public void J9_HealthColourBandsAndInjured_DebugOffDrawsNothing()
+        public void HealthColourBandsAndInjured_DebugOffDrawsNothing()
         {
             Ped owner = GivenShieldOwner("[DEBUG]\nEnable=true");
             foreach (var band in new[] { Tuple.Create(29, "~r~29~w~"), Tuple.Create(30, "~o~30~w~"), Tuple.Create(50, "~g~50~w~") })
@@ -322,7 +322,7 @@ namespace ShieldMod.Tests
         }
 
         [Fact]
-        public void J10_UnloadReleasesShieldsAndDeletesOwners()
+        public void UnloadReleasesShieldsAndDeletesOwners()
         {
             Ped cop = DispatchedCop(), player = Scene.Player;
             ScriptDomain.KeyDown(Keys.O);
